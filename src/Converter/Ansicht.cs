@@ -109,7 +109,7 @@ sealed class Ansicht : UserControl
             var inhalt = new DockPanel();
             DockPanel.SetDock(fussHalter, Dock.Bottom);
             inhalt.Children.Add(fussHalter);
-            if (lage == Lage.Bereit)
+            if (lage == Lage.Leer)
                 inhalt.Children.Add(Ablage(f));
             else
             {
@@ -607,7 +607,7 @@ sealed class Ansicht : UserControl
         var reihe = new StackPanel { Orientation = Orientation.Horizontal };
         foreach (var z in m.Ziele.Where(z => z.Vorn))
         {
-            var eimer = Bauteile.Chip(f, z.Name + " Hz", z.Id == m.ZielId, schmal: false);
+            var eimer = Bauteile.Chip(f, z.Name + " Hz", z.Id == m.ZielId, mehr: false);
             eimer.Padding = new Thickness(12, 4);
             ToolTip.SetTip(eimer, z.Erklaerung);
             if (z.Id != m.ZielId) Bauteile.BeiKlick(eimer, () => h.ZielWaehlen(z.Id));
@@ -619,7 +619,7 @@ sealed class Ansicht : UserControl
         {
             var davon = weitere.FirstOrDefault(z => z.Id == m.ZielId);
             var chip = Bauteile.Chip(f, davon == null ? Texte.T("wahl.weitere") : davon.Name + " Hz",
-                davon != null, schmal: true);
+                davon != null, mehr: true);
             chip.Padding = new Thickness(12, 4, 10, 4);
             Bauteile.BeiKlick(chip, () =>
             {

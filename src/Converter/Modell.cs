@@ -77,7 +77,7 @@ internal sealed class Modell
 	/// Broken items count as done, so this can exceed Umgestimmt.
 	/// </summary>
 	public int Erledigt => Posten.Count(p =>
-		p.Schritt == Schritt.Fertig || p.Schritt == Schritt.Kaputt);
+		p.Schritt == Schritt.Fertig || p.Schritt == Schritt.Fehler);
 	public int Umgestimmt => Posten.Count(p => p.Schritt == Schritt.Fertig);
 	public int PasstenSchon => Posten.Count(p =>
 		p.Absicht == "schonAmZiel" || p.Absicht == "bereitsUmgestimmt");
@@ -96,7 +96,7 @@ internal sealed class Modell
 				: Math.Clamp(Posten.Where(p => p.Absicht == "umrechnen").Sum(p => p.Schritt switch
 				{
 					Schritt.Laeuft => p.Teil,
-					Schritt.Fertig or Schritt.Kaputt => 1.0,
+					Schritt.Fertig or Schritt.Fehler => 1.0,
 					_ => 0.0,
 				}) / n, 0, 1);
 		}
@@ -200,7 +200,7 @@ internal sealed class Modell
 			eigene.Bemerkung = p.Bemerkung;
 			// Only the result path and remark are taken from the event. The item counts as broken
 			// if its Absicht is "fehler" or it has no result path.
-			eigene.Schritt = p.Absicht == "fehler" || p.ErgebnisPfad == null ? Schritt.Kaputt : Schritt.Fertig;
+			eigene.Schritt = p.Absicht == "fehler" || p.ErgebnisPfad == null ? Schritt.Fehler : Schritt.Fertig;
 			eigene.Teil = 1;
 			ZeileGeaendert?.Invoke(eigene);
 		}
@@ -246,9 +246,9 @@ internal sealed class Modell
 	{
 		foreach (var p in Posten)
 		{
-			// Items that need no conversion are marked Passt, so only the "umrechnen" ones wait.
+			// Items that need no conversion are marked Bleibt, so only the "umrechnen" ones wait.
 			p.Schritt = p.Absicht == "umrechnen"
-				? Schritt.Wartet : Schritt.Passt;
+				? Schritt.Wartet : Schritt.Bleibt;
 			p.Teil = 0;
 		}
 		Beginn = DateTime.Now;
