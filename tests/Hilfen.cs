@@ -24,11 +24,25 @@ internal static class Hilfen
 	public static (int code, string ausgabe) Programm(params string[] args)
 	{
 		var si = new ProcessStartInfo("dotnet") { RedirectStandardOutput = true, UseShellExecute = false };
+		si.Environment["CYSALIX_CONVERTER_DIENST"] = Path.Combine(AppContext.BaseDirectory, "cysalix-converter-dienst");
 		si.ArgumentList.Add(Path.Combine(AppContext.BaseDirectory, "cysalix-converter.dll"));
 		foreach (var a in args) si.ArgumentList.Add(a);
 		using var p = Process.Start(si)!;
 		var ausgabe = p.StandardOutput.ReadToEnd();
 		p.WaitForExit();
 		return (p.ExitCode, ausgabe);
+	}
+
+	/// <summary>Ein leerer Ordner unter /tmp, mit drei kurzen Stücken in zwei Alben, von sox erzeugt.</summary>
+	public static string Musik()
+	{
+		var d = Directory.CreateTempSubdirectory("cysalix-musik-").FullName;
+		foreach (var (datei, hz) in new[] { ("A/eins.flac", 440), ("A/zwei.wav", 330), ("B/drei.mp3", 220) })
+		{
+			Directory.CreateDirectory(Path.GetDirectoryName(Path.Combine(d, datei))!);
+			using var p = Process.Start("sox", ["-n", "-r", "44100", "-c", "2", Path.Combine(d, datei), "synth", "2", "sine", hz.ToString()]);
+			p.WaitForExit();
+		}
+		return d;
 	}
 }
