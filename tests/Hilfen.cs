@@ -33,7 +33,7 @@ internal static class Hilfen
 		return (p.ExitCode, ausgabe);
 	}
 
-	/// <summary>Ein leerer Ordner unter /tmp, mit drei kurzen Stücken in zwei Alben, von sox erzeugt.</summary>
+	/// <summary>Ein neuer Ordner unter /tmp mit drei kurzen Stücken in zwei Alben, von sox erzeugt.</summary>
 	public static string Musik()
 	{
 		var d = Directory.CreateTempSubdirectory("cysalix-musik-").FullName;
