@@ -33,14 +33,13 @@ internal static class Hilfen
 		return (p.ExitCode, ausgabe);
 	}
 
-	/// <summary>Ein neuer Ordner unter /tmp mit drei kurzen Stücken in zwei Alben, von sox erzeugt.</summary>
-	public static string Musik()
+	/// <summary>Ein neuer Ordner unter /tmp mit drei Stücken, von sox erzeugt; eins.flac dauert <paramref name="lang"/> Sekunden.</summary>
+	public static string Musik(int lang = 2)
 	{
 		var d = Directory.CreateTempSubdirectory("cysalix-musik-").FullName;
-		foreach (var (datei, hz) in new[] { ("A/eins.flac", 440), ("A/zwei.wav", 330), ("B/drei.mp3", 220) })
+		foreach (var (datei, hz, sekunden) in new[] { ("eins.flac", 440, lang), ("zwei.wav", 330, 2), ("drei.mp3", 220, 2) })
 		{
-			Directory.CreateDirectory(Path.GetDirectoryName(Path.Combine(d, datei))!);
-			using var p = Process.Start("sox", ["-n", "-r", "44100", "-c", "2", Path.Combine(d, datei), "synth", "2", "sine", hz.ToString()]);
+			using var p = Process.Start("sox", ["-n", "-r", "44100", "-c", "2", Path.Combine(d, datei), "synth", sekunden.ToString(), "sine", hz.ToString()]);
 			p.WaitForExit();
 		}
 		return d;

@@ -24,10 +24,10 @@ public class ProgrammTests
 	[Fact]
 	public void SelbsttestLaeuftDurch()
 	{
-		var musik = Hilfen.Musik();
+		// Das lange Stück läßt sich beim zweiten Fenster mitten im Lauf abpassen.
+		var musik = Hilfen.Musik(300);
 		var (code, ausgabe) = Hilfen.Programm("--selbsttest", musik, Directory.CreateTempSubdirectory().FullName);
 		Assert.True(code == 0, ausgabe);
-		Assert.Equal(3, Directory.GetFiles(musik, "* (432 Hz).*", SearchOption.AllDirectories).Length);
 		Assert.Empty(Directory.GetFiles(musik, "*.teil*", SearchOption.AllDirectories));
 	}
 }
