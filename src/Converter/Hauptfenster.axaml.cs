@@ -131,7 +131,7 @@ internal sealed class Hauptfenster : Window
         // The target list is requested only after a successful start; otherwise the model shows
         // the missing-service hint.
         if (dienst.Starte()) dienst.Sende(new { befehl = "ziele" });
-        else m.Hinweis = Texte.T("dienst.fehlt");
+        else { m.Hinweis = Texte.T("dienst.fehlt"); m.Geaendert_Ausloesen(); }
     }
 
     protected override void OnClosing(WindowClosingEventArgs e)
