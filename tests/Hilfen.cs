@@ -33,11 +33,11 @@ internal static class Hilfen
 		return (p.ExitCode, ausgabe);
 	}
 
-	/// <summary>Ein neuer Ordner unter /tmp mit drei Stücken, von sox erzeugt; eins.flac dauert <paramref name="lang"/> Sekunden.</summary>
-	public static string Musik(int lang = 2)
+	/// <summary>Ein neuer Ordner unter /tmp mit drei Stücken, von sox erzeugt; eins.flac dauert fünf Minuten.</summary>
+	public static string Musik()
 	{
 		var d = Directory.CreateTempSubdirectory("cysalix-musik-").FullName;
-		foreach (var (datei, hz, sekunden) in new[] { ("eins.flac", 440, lang), ("zwei.wav", 330, 2), ("drei.mp3", 220, 2) })
+		foreach (var (datei, hz, sekunden) in new[] { ("eins.flac", 440, 300), ("zwei.wav", 330, 2), ("drei.mp3", 220, 2) })
 		{
 			using var p = Process.Start("sox", ["-n", "-r", "44100", "-c", "2", Path.Combine(d, datei), "synth", sekunden.ToString(), "sine", hz.ToString()]);
 			p.WaitForExit();

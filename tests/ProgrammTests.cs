@@ -25,7 +25,7 @@ public class ProgrammTests
 	public void SelbsttestLaeuftDurch()
 	{
 		// Das lange Stück läßt sich beim zweiten Fenster mitten im Lauf abpassen.
-		var musik = Hilfen.Musik(300);
+		var musik = Hilfen.Musik();
 		var (code, ausgabe) = Hilfen.Programm("--selbsttest", musik, Directory.CreateTempSubdirectory().FullName);
 		Assert.True(code == 0, ausgabe);
 		Assert.Empty(Directory.GetFiles(musik, "*.teil*", SearchOption.AllDirectories));
