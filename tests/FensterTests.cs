@@ -77,6 +77,24 @@ public class FensterTests
 	}
 
 	[AvaloniaFact]
+	public void AnhaltenImProbelaufEndetIhnFrueh()
+	{
+		var f = Fenster();
+		var m = f.Modell;
+		f.Gewaehlt([Hilfen.Musik()]);
+		f.Handlungen.Probelauf();
+		f.Handlungen.Anhalten();
+		Assert.True(Warte(() => m.Lage is Lage.Liste or Lage.Leer));
+		Assert.True(m.Posten.Count < 3);
+		// Der nächste Probelauf beginnt ohne das alte Anhalten.
+		f.Handlungen.Probelauf();
+		Assert.False(m.HaeltAn);
+		Assert.True(Warte(() => m.Lage == Lage.Liste));
+		Assert.Equal(3, m.Posten.Count);
+		f.Close();
+	}
+
+	[AvaloniaFact]
 	public void ZielwechselMitListeProbtNeu()
 	{
 		var f = Fenster();

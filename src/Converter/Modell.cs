@@ -267,6 +267,7 @@ internal sealed class Modell
 		Hinweis = null;
 		Bericht = null;
 		MessNr = MessVon = 0;
+		HaeltAn = false;
 		Lage = Lage.Misst;
 		Geaendert?.Invoke();
 	}
