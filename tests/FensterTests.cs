@@ -14,8 +14,7 @@ namespace Cysalix.Converter.Tests;
 /// <summary>Derselbe Aufbau ohne Bildschirm wie in der Vorschau.</summary>
 public class TestApp
 {
-	public static AppBuilder BuildAvaloniaApp() => Programm.Aufbau(AppBuilder.Configure<App>().UseSkia()
-		.UseHeadless(new AvaloniaHeadlessPlatformOptions { UseHeadlessDrawing = false }));
+	public static AppBuilder BuildAvaloniaApp() => Vorschau.OhneBildschirm();
 }
 
 /// <summary>

@@ -175,10 +175,12 @@ internal static class Vorschau
     /// <summary>
     /// Der ganze Fensteraufbau ohne Bildschirm.
     /// </summary>
-    private static void Starten()
+    private static void Starten() => OhneBildschirm().SetupWithoutStarting();
+
+    /// <summary>Derselbe Aufbau dient auch den Fenstertests.</summary>
+    internal static AppBuilder OhneBildschirm()
         => Programm.Aufbau(AppBuilder.Configure<App>().UseSkia().UseHeadless(
-            new AvaloniaHeadlessPlatformOptions { UseHeadlessDrawing = false }))
-        .SetupWithoutStarting();
+            new AvaloniaHeadlessPlatformOptions { UseHeadlessDrawing = false }));
 
     /// <summary>
     /// Zeichnet einen Inhalt in einem eigenen Fenster, in doppelter Auflösung.
