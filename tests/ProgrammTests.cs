@@ -26,6 +26,9 @@ public class ProgrammTests
 	{
 		// Das lange Stück läßt sich beim zweiten Fenster mitten im Lauf abpassen.
 		var musik = Hilfen.Musik();
+		// Es liegt im Albenordner, wie in einer Sammlung.
+		Directory.CreateDirectory(Path.Combine(musik, "Album Eins"));
+		File.Move(Path.Combine(musik, "eins.flac"), Path.Combine(musik, "Album Eins", "eins.flac"));
 		var (code, ausgabe) = Hilfen.Programm("--selbsttest", musik, Directory.CreateTempSubdirectory().FullName);
 		Assert.True(code == 0, ausgabe);
 		Assert.Empty(Directory.GetFiles(musik, "*.teil*", SearchOption.AllDirectories));

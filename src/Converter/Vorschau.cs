@@ -298,7 +298,7 @@ internal static class Vorschau
     private static int SchliessenImLauf(string musik, Func<Func<bool>, int, bool> Warte)
     {
         // Die Ergebnisse des ersten Laufs weg, sonst gäbe es nichts mehr umzurechnen.
-        foreach (var a in Directory.GetFiles(musik, "*(432 Hz)*")) File.Delete(a);
+        foreach (var a in Directory.GetFiles(musik, "*(432 Hz)*", SearchOption.AllDirectories)) File.Delete(a);
         // The second window uses the same music folder and repeats the steps up to a running
         // conversion.
         var f = new Hauptfenster();
