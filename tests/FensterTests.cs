@@ -168,6 +168,8 @@ public class FensterTests
 		Assert.True(Warte(() => f.Modell.Posten.Any(p => p.Name == "eins.flac" && p.Schritt == Schritt.Laeuft && p.Teil > 0.05), 120));
 		f.Close();
 		Assert.Equal(Texte.T("fenster.haeltAn"), f.Modell.Hinweis);
+		// Ein Knopf während des Wartens schreibt in die geschlossene Eingabe und darf nicht werfen.
+		f.Handlungen.BerichtSichern();
 		Assert.True(Warte(() => !f.IsVisible, 40));
 		Assert.Empty(Directory.GetFiles(musik, "*.teil*"));
 	}

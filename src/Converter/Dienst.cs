@@ -101,7 +101,7 @@ internal sealed class Dienst : IDisposable
     public void Sende(object befehl)
     {
         // Commands sent before Starte or after the child has exited are dropped silently, as is an
-        // IOException from a broken pipe.
+        // IOException from a broken pipe or a write to the input that EingabeSchliessen closed.
         if (prozess is null || prozess.HasExited) return;
         try
         {
@@ -113,6 +113,7 @@ internal sealed class Dienst : IDisposable
             prozess.StandardInput.Flush();
         }
         catch (IOException) { }
+        catch (ObjectDisposedException) { }
     }
 
     public void Dispose()

@@ -61,7 +61,7 @@ internal static class Texte
 
 	/// <summary>Die Strings-Datei schreibt Anführungszeichen im Text als <c>\"</c>; der Text selbst kann
 	/// Zeilenumbrüche enthalten. Auf der Platte bleibt Quelltext, er wird zur Laufzeit entschärft.</summary>
-	private static string Entschaerfe(string s) => s.Replace("\\\"", "\"").Replace("\\n", "\n").Replace("\\\\", "\\");
+	private static string Entschaerfe(string s) => Regex.Replace(s, @"\\([""n\\])", m => m.Groups[1].Value == "n" ? "\n" : m.Groups[1].Value);
 
 	/// <summary>Fehlt ein Text, zeigt das Fenster den Schlüsselnamen; das fällt auf und lässt nichts leer (#130).</summary>
 	public static string T(string schluessel) => tabelle.TryGetValue(schluessel, out var t) ? t : schluessel;

@@ -229,7 +229,7 @@ internal static class Vorschau
             // About one second of sleeping and pumping lets progress updates and layout settle
             // before the capture.
             for (int i = 0; i < 10; i++) { Thread.Sleep(100); Dispatcher.UIThread.RunJobs(); }
-            var bild = new RenderTargetBitmap(new PixelSize((int)(f.Width * 2), (int)(f.Height * 2)),
+            using var bild = new RenderTargetBitmap(new PixelSize((int)(f.Width * 2), (int)(f.Height * 2)),
                                               new Avalonia.Vector(192, 192));
             bild.Render(f);
             var datei = Path.Combine(bilder, "selbsttest-" + name + ".png");
