@@ -67,7 +67,7 @@ sealed class Ansicht : UserControl
         // Nur die geänderten Zeilen an ihrer Stelle, die Ringe der Alben und den Fuß neu bauen.
         foreach (var i in schmutzig)
             if (zeilen.TryGetValue(i, out var z) && i < m.Posten.Count)
-                ((IList<Control>)z.zeile.Children)[z.pos] = Zeile(F, m.Posten[i], z.mitCd);
+                z.zeile.Children[z.pos] = Zeile(F, m.Posten[i], z.mitCd);
         schmutzig.Clear();
 
         foreach (var (gruppe, ring) in ringe)
@@ -142,11 +142,11 @@ sealed class Ansicht : UserControl
         DockPanel.SetDock(marke, Dock.Left);
         zeile.Children.Add(marke);
 
-        var besten = new TextBlock { Text = Texte.T("kopf.ueber"), FontSize = 11.5,
+        var ueber = new TextBlock { Text = Texte.T("kopf.ueber"), FontSize = 11.5,
             Foreground = Bauteile.Pinsel(Colors.White, 0.7), VerticalAlignment = VerticalAlignment.Center };
-        Bauteile.BeiKlick(besten, h.Ueber);
-        DockPanel.SetDock(besten, Dock.Right);
-        zeile.Children.Add(besten);
+        Bauteile.BeiKlick(ueber, h.Ueber);
+        DockPanel.SetDock(ueber, Dock.Right);
+        zeile.Children.Add(ueber);
 
         // Der Untertitel steht UNTER der Überschrift.
         var beschriftung = new StackPanel { VerticalAlignment = VerticalAlignment.Center };
@@ -233,10 +233,10 @@ sealed class Ansicht : UserControl
         waehlen.Margin = new Thickness(0, 22, 0, 0);
         inhalt.Children.Add(waehlen);
 
-        var see = new Panel { Margin = new Thickness(20) };
-        see.Children.Add(rand);
-        see.Children.Add(inhalt);
-        return see;
+        var flaeche = new Panel { Margin = new Thickness(20) };
+        flaeche.Children.Add(rand);
+        flaeche.Children.Add(inhalt);
+        return flaeche;
     }
     /// <summary>Ein Wähler – ein Knopf, von dem man beim Anklicken zwischen Ordner und Dateien wählt.</summary>
     private Control Waehler(Cysalix.Karte.Farben f, string text)
@@ -244,14 +244,14 @@ sealed class Ansicht : UserControl
         Control? knopf = null;                                     // wird unten belegt, vor dem Aufklappen
         knopf = Bauteile.Knopf(f, text, () =>
         {
-            var ma = new MenuFlyout();
+            var menue = new MenuFlyout();
             var ordner = new MenuItem { Header = Texte.T("waehler.ordner") };
             ordner.Click += (_, _) => h.Waehlen(true);
             var dateien = new MenuItem { Header = Texte.T("waehler.dateien") };
             dateien.Click += (_, _) => h.Waehlen(false);
-            ma.Items.Add(ordner);
-            ma.Items.Add(dateien);
-            ma.ShowAt(knopf);
+            menue.Items.Add(ordner);
+            menue.Items.Add(dateien);
+            menue.ShowAt(knopf);
         });
         return knopf;
     }
@@ -287,15 +287,15 @@ sealed class Ansicht : UserControl
         });
         zeile.Children.Add(ordner);
 
-        var musik = "";
-        if (m.Lage == Lage.Misst) musik = m.MessVon > 0 ? Texte.T("stand.messen", m.MessNr, m.MessVon) : Texte.T("lauf.vorbereiten");
-        else musik = Zaehlung();
+        var zaehlzeile = "";
+        if (m.Lage == Lage.Misst) zaehlzeile = m.MessVon > 0 ? Texte.T("stand.messen", m.MessNr, m.MessVon) : Texte.T("lauf.vorbereiten");
+        else zaehlzeile = Zaehlung();
 
         var zweite = new StackPanel { Margin = new Thickness(18, 9, 18, 9) };
         zweite.Children.Add(zeile);
         zweite.Children.Add(new TextBlock
         {
-            Text = musik, FontSize = 11, Margin = new Thickness(0, 3, 0, 0),
+            Text = zaehlzeile, FontSize = 11, Margin = new Thickness(0, 3, 0, 0),
             Foreground = Bauteile.Pinsel(f.Leise), TextTrimming = TextTrimming.CharacterEllipsis
         });
 
@@ -425,13 +425,13 @@ sealed class Ansicht : UserControl
 
     private Control AlbumRing(Cysalix.Karte.Farben f, string gruppe)
     {
-        var ist = m.Posten.Where(p => p.Gruppe == gruppe && p.Absicht == "umrechnen").ToList();
-        var anteil = ist.Count == 0 ? 0 : ist.Sum(p => p.Schritt switch
+        var umzurechnen = m.Posten.Where(p => p.Gruppe == gruppe && p.Absicht == "umrechnen").ToList();
+        var anteil = umzurechnen.Count == 0 ? 0 : umzurechnen.Sum(p => p.Schritt switch
         {
             Schritt.Laeuft => p.Teil,
             Schritt.Fertig or Schritt.Fehler => 1,
             _ => 0
-        }) / ist.Count;
+        }) / umzurechnen.Count;
         var fertig = anteil >= 0.999;
 
         return new Grid
@@ -607,11 +607,11 @@ sealed class Ansicht : UserControl
         var reihe = new StackPanel { Orientation = Orientation.Horizontal };
         foreach (var z in m.Ziele.Where(z => z.Vorn))
         {
-            var eimer = Bauteile.Chip(f, z.Name + " Hz", z.Id == m.ZielId, mehr: false);
-            eimer.Padding = new Thickness(12, 4);
-            ToolTip.SetTip(eimer, z.Erklaerung);
-            if (z.Id != m.ZielId) Bauteile.BeiKlick(eimer, () => h.ZielWaehlen(z.Id));
-            reihe.Children.Add(eimer);
+            var zielChip = Bauteile.Chip(f, z.Name + " Hz", z.Id == m.ZielId, mehr: false);
+            zielChip.Padding = new Thickness(12, 4);
+            ToolTip.SetTip(zielChip, z.Erklaerung);
+            if (z.Id != m.ZielId) Bauteile.BeiKlick(zielChip, () => h.ZielWaehlen(z.Id));
+            reihe.Children.Add(zielChip);
         }
 
         var weitere = m.Ziele.Where(z => !z.Vorn).ToList();
@@ -623,7 +623,7 @@ sealed class Ansicht : UserControl
             chip.Padding = new Thickness(12, 4, 10, 4);
             Bauteile.BeiKlick(chip, () =>
             {
-                var ma = new MenuFlyout();
+                var menue = new MenuFlyout();
                 foreach (var z in weitere)
                 {
                     var eintrag = new MenuItem
@@ -633,9 +633,9 @@ sealed class Ansicht : UserControl
                     };
                     ToolTip.SetTip(eintrag, z.Erklaerung);
                     eintrag.Click += (_, _) => h.ZielWaehlen(z.Id);
-                    ma.Items.Add(eintrag);
+                    menue.Items.Add(eintrag);
                 }
-                ma.ShowAt(chip);
+                menue.ShowAt(chip);
             });
             reihe.Children.Add(chip);
         }
@@ -648,7 +648,7 @@ sealed class Ansicht : UserControl
     private Control LaufFuss(Cysalix.Karte.Farben f)
     {
         var anteil = m.Aussteuerung ? 0 : m.Gesamtanteil;
-        var rand = new Grid
+        var gesamtring = new Grid
         {
             Width = 50, Height = 50, Margin = new Thickness(0, 0, 14, 0), VerticalAlignment = VerticalAlignment.Center,
             Children =
@@ -686,30 +686,29 @@ sealed class Ansicht : UserControl
 
         var restzeit = m.Aussteuerung ? ""
             : m.RestMinuten is int r ? (r <= 1 ? Texte.T("lauf.gleich") : Texte.T("lauf.rest", r)) : "";
-        var wochen = new DockPanel();
+        var titelzeile = new DockPanel();
         var rest = new TextBlock { Text = restzeit, FontSize = 11, Foreground = Bauteile.Pinsel(f.Leise),
             VerticalAlignment = VerticalAlignment.Bottom };
         DockPanel.SetDock(rest, Dock.Right);
-        wochen.Children.Add(rest);
-        wochen.Children.Add(new TextBlock
+        titelzeile.Children.Add(rest);
+        titelzeile.Children.Add(new TextBlock
         {
             Text = Texte.T(m.Aussteuerung ? "lauf.vorbereiten" : "lauf.titel"), FontSize = 14, FontWeight = FontWeight.Bold,
             Foreground = Bauteile.Pinsel(f.Text)
         });
         var feld = new StackPanel { VerticalAlignment = VerticalAlignment.Center };
-        feld.Children.Add(wochen);
+        feld.Children.Add(titelzeile);
         feld.Children.Add(new Balken(anteil, f.Feld, GoldVerlauf(f), 5) { Margin = new Thickness(0, 6, 0, 6) });
-        var erledigt = m.Erledigt;
         feld.Children.Add(new TextBlock
         {
-            Text = Texte.T("lauf.zaehler", erledigt, m.Umzurechnen),
+            Text = Texte.T("lauf.zaehler", m.Erledigt, m.Umzurechnen),
             FontSize = 11, Foreground = Bauteile.Pinsel(f.Leise)
         });
 
         var zeile = new DockPanel { Margin = new Thickness(18, 12) };
-        DockPanel.SetDock(rand, Dock.Left);
+        DockPanel.SetDock(gesamtring, Dock.Left);
         DockPanel.SetDock(anhalten, Dock.Right);
-        zeile.Children.Add(rand);
+        zeile.Children.Add(gesamtring);
         zeile.Children.Add(anhalten);
         zeile.Children.Add(feld);
         return new Border { BorderBrush = Bauteile.Pinsel(f.Linie), BorderThickness = new Thickness(0, 1, 0, 0), Child = zeile };
@@ -728,8 +727,7 @@ sealed class Ansicht : UserControl
 
     private Control Feier(Cysalix.Karte.Farben f)
     {
-        var gold = m.Angehalten;
-        var akzent = gold ? f.Gold : f.Gruen;
+        var akzent = m.Angehalten ? f.Gold : f.Gruen;
 
         var schicht = new Panel();
         schicht.Children.Add(new Border
@@ -748,7 +746,7 @@ sealed class Ansicht : UserControl
             }
         });
 
-        if (!gold && m.Umgestimmt > 0)
+        if (!m.Angehalten && m.Umgestimmt > 0)
             schicht.Children.Add(new Konfetti(f, festeZeit));
 
         var zeile = new StackPanel { HorizontalAlignment = HorizontalAlignment.Center, VerticalAlignment = VerticalAlignment.Center };
@@ -759,7 +757,7 @@ sealed class Ansicht : UserControl
             new Avalonia.Controls.Shapes.Ellipse { Width = 100, Height = 100, Stroke = Bauteile.Pinsel(akzent),
                 StrokeThickness = 8 },
             // Beim Anhalten ein Pausenzeichen, sonst ein Haken.
-            gold
+            m.Angehalten
                 ? new Avalonia.Controls.Shapes.Path
                 {
                     Data = Avalonia.Media.Geometry.Parse("M0,0 L0,30 M14,0 L14,30"), Stroke = Bauteile.Pinsel(akzent),
@@ -777,11 +775,11 @@ sealed class Ansicht : UserControl
 
         zeile.Children.Add(new TextBlock
         {
-            Text = Texte.T(gold ? "feier.angehalten" : "feier.titel"), FontSize = 34, FontWeight = FontWeight.Bold,
+            Text = Texte.T(m.Angehalten ? "feier.angehalten" : "feier.titel"), FontSize = 34, FontWeight = FontWeight.Bold,
             Foreground = Bauteile.Pinsel(f.Text), HorizontalAlignment = HorizontalAlignment.Center, Margin = new Thickness(0, 22, 0, 0)
         });
 
-        var untertitel = gold ? Texte.T("feier.untertitelHalt")
+        var untertitel = m.Angehalten ? Texte.T("feier.untertitelHalt")
             : m.Umgestimmt == 0 ? Texte.T("feier.keine")
             : Texte.T("feier.untertitel", m.AktuellesZiel.Name);
         zeile.Children.Add(new TextBlock
