@@ -94,9 +94,9 @@ internal sealed class Konfetti : Control
         if (zeit >= 3.2)
             return;
         // Opacity stays 1 until 2.2 s, then falls linearly to 0 at 3.2 s; at 2.7 s it is 0.5.
-        double fals = Math.Max(0, 1 - Math.Max(0, zeit - 2.2));
+        double deckkraft = Math.Max(0, 1 - Math.Max(0, zeit - 2.2));
         var b = Bounds;
-        using (ctx.PushOpacity(fals))
+        using (ctx.PushOpacity(deckkraft))
         {
             foreach (var (x, vx, vy, d, g, f) in alle)
             {
@@ -105,8 +105,8 @@ internal sealed class Konfetti : Control
                 // 0.75·t²; vy = -1 at t = 0.5 gives 0.2075 of the height.
                 double py = (0.52 + vy * zeit + 0.75 * zeit * zeit) * b.Height;
                 // Rotating before translating spins each piece about its own centre at 6 rad/s.
-                var wechselung = Matrix.CreateRotation(d + zeit * 6) * Matrix.CreateTranslation(px, py);
-                using (ctx.PushTransform(wechselung))
+                var umformung = Matrix.CreateRotation(d + zeit * 6) * Matrix.CreateTranslation(px, py);
+                using (ctx.PushTransform(umformung))
                     ctx.DrawRectangle(new SolidColorBrush(farben[f]), null,
                         new RoundedRect(new Rect(-g / 2, -g / 4, g, g / 2), 1.5));
             }
