@@ -338,7 +338,7 @@ internal static class Vorschau
         foreach (var abschnitt in new[] { "store-1-probelauf", "store-2-laeuft", "store-3-fertig" })
         {
             using var bild = Zeichne(new Ansicht(Beispiel(abschnitt), new Handlungen(), 0.75),
-                                     760, 520);
+                                     Hauptfenster.Breite, Hauptfenster.Hoehe);
             // For example, "store-2-laeuft" becomes "converter-2-laeuft-" followed by the current
             // Sprache and ".png".
             var datei = Path.Combine(ordner, abschnitt.Replace("store-", "converter-") + "-" + Texte.Sprache + ".png");
@@ -362,11 +362,11 @@ internal static class Vorschau
             Application.Current!.RequestedThemeVariant = thema == "dunkel" ? ThemeVariant.Dark : ThemeVariant.Light;
             foreach (var abschnitt in new[] { "1-leer", "2-probelauf", "6-laeuft", "7-fertig", "8-fehlt" })
             {
-                // Despite its name, w is passed as the height. The running section gets 900 so
-                // that all its rows fit, and the other sections get 520.
-                var w = abschnitt == "6-laeuft" ? 900.0 : 520.0;
+                // The running section gets a height of 900 so that all its rows fit, and the other
+                // sections get the window's height.
+                var hoehe = abschnitt == "6-laeuft" ? 900.0 : Hauptfenster.Hoehe;
                 using var bild = Zeichne(new Ansicht(Beispiel(abschnitt), new Handlungen(), 0.75),
-                                         760, w);
+                                         Hauptfenster.Breite, hoehe);
                 var datei = Path.Combine(ordner, $"converter-{abschnitt}-{thema}.png");
                 bild.Save(datei);
                 Console.WriteLine($"{datei}: {bild.PixelSize.Width}×{bild.PixelSize.Height}");
