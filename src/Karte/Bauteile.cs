@@ -129,12 +129,11 @@ internal static class Bauteile
                     Foreground = Pinsel(an ? Colors.White : f.Text),
                 },
             };
-            Control klick = inhalt;
             // Only unselected segments get a handler, so clicking the current choice does nothing;
             // if gewaehlt is outside 0 to Length-1, no segment is highlighted and all are
             // clickable.
-            if (!an) Klickbar(klick, () => wahl(stelle));
-            reihe.Children.Add(klick);
+            if (!an) Klickbar(inhalt, () => wahl(stelle));
+            reihe.Children.Add(inhalt);
         }
         return new Border
         {
@@ -146,8 +145,8 @@ internal static class Bauteile
     /// <summary>Ein Sprungziel im Band.</summary>
     public static Border Chip(Farben f, string text, bool an, bool mehr)
     {
-        var kopf = new StackPanel { Orientation = Orientation.Horizontal };
-        kopf.Children.Add(new TextBlock
+        var inhalt = new StackPanel { Orientation = Orientation.Horizontal };
+        inhalt.Children.Add(new TextBlock
         {
             Text = text, FontSize = 11,
             FontWeight = an ? FontWeight.Bold : FontWeight.Normal,
@@ -156,7 +155,7 @@ internal static class Bauteile
         // With mehr set, a small down-arrow follows the text and the right padding drops from 8 to
         // 6.
         if (mehr)
-            kopf.Children.Add(new TextBlock
+            inhalt.Children.Add(new TextBlock
             {
                 Text = "⌄", FontSize = 9, Margin = new Thickness(3, -2, 0, 0),
                 Opacity = 0.7, Foreground = Pinsel(an ? Colors.White : f.Text),
@@ -166,7 +165,7 @@ internal static class Bauteile
             CornerRadius = new CornerRadius(5),
             Padding = new Thickness(8, 4, mehr ? 6 : 8, 4),
             Background = an ? Pinsel(f.Gold) : Brushes.Transparent,
-            Child = kopf,
+            Child = inhalt,
         };
     }
 
