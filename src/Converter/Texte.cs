@@ -29,14 +29,14 @@ internal static class Texte
 
 	static Texte()
 	{
-		Sprache = Waehle();
-		Kultur = Baue();
+		Sprache = WaehleSprache();
+		Kultur = BaueKultur();
 		Lade($"texte.{Sprache}");
 		// Ohne Liste bliebe auf Linux nur der Schlüsselname stehen.
 		Lade($"linux.{Sprache}");
 	}
 
-	private static string Waehle()
+	private static string WaehleSprache()
 	{
 		// The first variable that is set and is not "C" decides. For example LANG=de_DE.UTF-8
 		// gives "de", while "en_US" or "fr" gives "en"; with none set the result is "de".
@@ -94,7 +94,7 @@ internal static class Texte
 		});
 	}
 
-	private static CultureInfo Baue()
+	private static CultureInfo BaueKultur()
 	{
 		// Deutsch rechnet mit Komma, Englisch mit Punkt.
 		var k = (CultureInfo)CultureInfo.InvariantCulture.Clone();
